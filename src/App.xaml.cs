@@ -1,0 +1,5 @@
+using System.Windows;
+
+namespace Emberfall.Launcher;
+
+public partial class App : Application;
